@@ -9,7 +9,7 @@ using System.Threading;
 internal unsafe partial class Module1
 {
     [FixedAddressValueType]
-    internal static delegate*<void>* __onexitend_app_domain;
+    internal static void* __onexitend_app_domain;
     [FixedAddressValueType]
     internal static void* lockHandle;
     [FixedAddressValueType]
@@ -17,7 +17,7 @@ internal unsafe partial class Module1
     [FixedAddressValueType]
     internal static ulong __exit_list_size_app_domain;
     [FixedAddressValueType]
-    internal static delegate*<void>* __onexitbegin_app_domain;
+    internal static void* __onexitbegin_app_domain;
     [FixedAddressValueType]
     internal static int domainUninitialized;
     [FixedAddressValueType]
@@ -211,7 +211,8 @@ internal unsafe partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __ExceptionPtrDestroy(void* exceptionPtr);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("Octopus.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void delete(void* ptr, ulong size);
 
@@ -240,7 +241,8 @@ internal unsafe partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __ExceptionPtrCopy(void* exceptionPtr1, void* exceptionPtr2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("Octopus.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* @new(ulong size);
 
@@ -313,10 +315,6 @@ internal unsafe partial class Module1
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static extern bool SetUserDlgProc(ClassDesc2* classDesc2, ParamBlockDesc2* paramBlockDesc, short mapId, ParamMap2UserDlgProc* paramMap2UserDlgProc);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern char* GetString(int id);
 
     [DllImport("Octopus.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
