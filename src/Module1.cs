@@ -39,7 +39,7 @@ internal unsafe partial class Module1
     [SecurityCritical]
     static Module1()
     {
-        c.LanguageSupport support;
+        CrtImplementationDetails.LanguageSupport support;
         ConstructLanguageSupport(&support);
         try
         {
@@ -53,18 +53,18 @@ internal unsafe partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void InitializeModule(c.LanguageSupport* support)
+    internal static void InitializeModule(CrtImplementationDetails.LanguageSupport* support)
     {
         SetErrorMessage((ado*)support, "The C++ module failed to load during vtable initialization.\n");
-        vtablesProgress = c.Progress.Started;
-        vtablesProgress = c.Progress.Finished;
+        vtablesProgress = CrtImplementationDetails.Progress.Started;
+        vtablesProgress = CrtImplementationDetails.Progress.Finished;
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         if (isDefaultDomain)
         {
             InitializeDefaultDomainSafe(support);
         }
         SetErrorMessage((ado*)support, "The C++ module failed to load during native initialization.\n");
-        nativeProgress = c.Progress.Started;
+        nativeProgress = CrtImplementationDetails.Progress.Started;
         if (__scrt_current_native_startup_state == __scrt_native_startup_state.initializing)
         {
             throw new InvalidOperationException("The native startup of the C++ module is already under way.");
@@ -77,15 +77,15 @@ internal unsafe partial class Module1
             __scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
         }
         processInitialized = true;
-        nativeProgress = c.Progress.Finished;
+        nativeProgress = CrtImplementationDetails.Progress.Finished;
         SetErrorMessage((ado*)support, "The C++ module failed to load during process initialization.\n");
-        perProcessProgress = c.Progress.Started;
-        perProcessProgress = c.Progress.Finished;
+        perProcessProgress = CrtImplementationDetails.Progress.Started;
+        perProcessProgress = CrtImplementationDetails.Progress.Finished;
         SetErrorMessage((ado*)support, "The C++ module failed to load during appdomain initialization.\n");
-        perAppDomainProgress = c.Progress.Started;
+        perAppDomainProgress = CrtImplementationDetails.Progress.Started;
         _initatexit_app_domain();
         appDomainInitialized = true;
-        perAppDomainProgress = c.Progress.Finished;
+        perAppDomainProgress = CrtImplementationDetails.Progress.Finished;
         RegisterUnloadHandler(support);
         domainInitialized = 1;
     }
@@ -109,13 +109,13 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsManagedInitNeeded()
     {
-        return perAppDomainProgress != c.Progress.Finished;
+        return perAppDomainProgress != CrtImplementationDetails.Progress.Finished;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsNativeInitNeeded()
     {
-        return nativeProgress != c.Progress.Finished;
+        return nativeProgress != CrtImplementationDetails.Progress.Finished;
     }
 
     [SecurityCritical]

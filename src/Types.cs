@@ -78,7 +78,7 @@ namespace o
     }
 }
 
-namespace c
+namespace CrtImplementationDetails
 {
     internal enum Progress
     {

@@ -21,17 +21,17 @@ internal unsafe partial class Module1
     [FixedAddressValueType]
     internal static int domainUninitialized;
     [FixedAddressValueType]
-    internal static c.Progress vtablesProgress;
+    internal static CrtImplementationDetails.Progress vtablesProgress;
     [FixedAddressValueType]
-    internal static c.Progress perAppDomainProgress;
+    internal static CrtImplementationDetails.Progress perAppDomainProgress;
     [FixedAddressValueType]
     internal static int domainInitialized;
     [FixedAddressValueType]
     internal static bool isDefaultDomain;
     [FixedAddressValueType]
-    internal static c.Progress nativeProgress;
+    internal static CrtImplementationDetails.Progress nativeProgress;
     [FixedAddressValueType]
-    internal static c.Progress perProcessProgress;
+    internal static CrtImplementationDetails.Progress perProcessProgress;
 
     [DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
     [SecurityCritical]
@@ -1575,22 +1575,22 @@ internal unsafe partial class Module1
 
     internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
     {
-        throw new c.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+        throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage)
     {
-        throw new c.ModuleLoadException(errorMessage);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
     {
-        throw new c.ModuleLoadException(errorMessage, innerException);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
     }
 
     internal static void RegisterModuleUninitializer(EventHandler handler)
     {
-        c.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+        CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1652,26 +1652,26 @@ internal unsafe partial class Module1
 
     internal static void ResetNativeProgress()
     {
-        nativeProgress = (c.Progress)0;
+        nativeProgress = (CrtImplementationDetails.Progress)0;
     }
 
     internal static void ResetVtablesProgress()
     {
-        vtablesProgress = (c.Progress)0;
+        vtablesProgress = (CrtImplementationDetails.Progress)0;
     }
 
     internal static void ResetPerProcessProgress()
     {
-        perProcessProgress = (c.Progress)0;
+        perProcessProgress = (CrtImplementationDetails.Progress)0;
     }
 
     internal static void ResetPerAppDomainProgress()
     {
-        perAppDomainProgress = (c.Progress)0;
+        perAppDomainProgress = (CrtImplementationDetails.Progress)0;
     }
 
     [SecuritySafeCritical]
-    internal static void InitializeDefaultDomainSafe(c.LanguageSupport* support)
+    internal static void InitializeDefaultDomainSafe(CrtImplementationDetails.LanguageSupport* support)
     {
         SetErrorMessage((ado*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializeDefaultDomain();
@@ -1679,7 +1679,7 @@ internal unsafe partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void RegisterUnloadHandler(c.LanguageSupport* support)
+    internal static void RegisterUnloadHandler(CrtImplementationDetails.LanguageSupport* support)
     {
         SetErrorMessage((ado*)support, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(new EventHandler(OnDomainUnload));
@@ -1725,7 +1725,7 @@ internal unsafe partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void Cleanup(c.LanguageSupport* support, Exception innerException)
+    internal static void Cleanup(CrtImplementationDetails.LanguageSupport* support, Exception innerException)
     {
         try
         {
@@ -1747,14 +1747,14 @@ internal unsafe partial class Module1
     }
 
     [SecurityCritical]
-    internal static c.LanguageSupport* ConstructLanguageSupport(c.LanguageSupport* support)
+    internal static CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* support)
     {
         AllocErrorMessage((ado*)support);
         return support;
     }
 
     [SecurityCritical]
-    internal static void DestroyLanguageSupport(c.LanguageSupport* support)
+    internal static void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* support)
     {
         FreeErrorMessage((ado*)support);
     }
@@ -1762,7 +1762,7 @@ internal unsafe partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void InitializeLanguageSupport(c.LanguageSupport* support)
+    internal static void InitializeLanguageSupport(CrtImplementationDetails.LanguageSupport* support)
     {
         bool countIncremented = false;
         RuntimeHelpers.PrepareConstrainedRegions();
@@ -1836,7 +1836,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static ModuleHandle GetThisModuleHandle()
     {
-        return typeof(c.ThisModule).Module.ModuleHandle;
+        return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
     }
 
     [DebuggerStepThrough]

@@ -34,7 +34,7 @@ public unsafe class ModuleTests
         Assert.Equal(1, Module1.domainCount);
         Assert.True(Module1.__onexitbegin_app_domain != null);
         Assert.True(Module1.appDomainInitialized && Module1.processInitialized && Module1.crtStarted);
-        Assert.Contains(c.ModuleUninitializer._ModuleUninitializer.handlers, handler => handler.Method.Name == "OnDomainUnload");
+        Assert.Contains(CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.handlers, handler => handler.Method.Name == "OnDomainUnload");
     }
 
     [Fact]
@@ -63,13 +63,13 @@ public unsafe class ModuleTests
         {
             Module1.LibNumberClasses();
             Module1.__scrt_current_native_startup_state = __scrt_native_startup_state.initializing;
-            c.LanguageSupport support;
+            CrtImplementationDetails.LanguageSupport support;
             Module1.ConstructLanguageSupport(&support);
             try
             {
                 Module1.InitializeLanguageSupport(&support);
             }
-            catch (c.ModuleLoadException exception)
+            catch (CrtImplementationDetails.ModuleLoadException exception)
             {
                 AppDomain.CurrentDomain.SetData("report", exception.Message);
             }
