@@ -55,7 +55,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static void InitializeModule(CrtImplementationDetails.LanguageSupport* support)
     {
-        SetErrorMessage((ado*)support, "The C++ module failed to load during vtable initialization.\n");
+        SetErrorMessage((gcroot<string>*)support, "The C++ module failed to load during vtable initialization.\n");
         vtablesProgress = CrtImplementationDetails.Progress.Started;
         vtablesProgress = CrtImplementationDetails.Progress.Finished;
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
@@ -63,7 +63,7 @@ internal unsafe partial class Module1
         {
             InitializeDefaultDomainSafe(support);
         }
-        SetErrorMessage((ado*)support, "The C++ module failed to load during native initialization.\n");
+        SetErrorMessage((gcroot<string>*)support, "The C++ module failed to load during native initialization.\n");
         nativeProgress = CrtImplementationDetails.Progress.Started;
         if (__scrt_current_native_startup_state == __scrt_native_startup_state.initializing)
         {
@@ -78,10 +78,10 @@ internal unsafe partial class Module1
         }
         processInitialized = true;
         nativeProgress = CrtImplementationDetails.Progress.Finished;
-        SetErrorMessage((ado*)support, "The C++ module failed to load during process initialization.\n");
+        SetErrorMessage((gcroot<string>*)support, "The C++ module failed to load during process initialization.\n");
         perProcessProgress = CrtImplementationDetails.Progress.Started;
         perProcessProgress = CrtImplementationDetails.Progress.Finished;
-        SetErrorMessage((ado*)support, "The C++ module failed to load during appdomain initialization.\n");
+        SetErrorMessage((gcroot<string>*)support, "The C++ module failed to load during appdomain initialization.\n");
         perAppDomainProgress = CrtImplementationDetails.Progress.Started;
         _initatexit_app_domain();
         appDomainInitialized = true;

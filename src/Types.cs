@@ -23,17 +23,7 @@ internal class AssemblyResolver
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ado
-{
-}
-
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct le
-{
-}
-
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct lf
+internal struct gcroot<T>
 {
 }
 

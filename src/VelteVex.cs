@@ -731,7 +731,7 @@ internal unsafe partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal static AssemblyResolver GetResolver(le* handle)
+    internal static AssemblyResolver GetResolver(gcroot<AssemblyResolver>* handle)
     {
         AssemblyResolver result;
         GCHandle gcHandle = (GCHandle)new IntPtr(*(long*)handle);
@@ -741,9 +741,9 @@ internal unsafe partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static le* SetResolver(le* handle, AssemblyResolver resolver)
+    internal static gcroot<AssemblyResolver>* SetResolver(gcroot<AssemblyResolver>* handle, AssemblyResolver resolver)
     {
-        le* result;
+        gcroot<AssemblyResolver>* result;
         GCHandle gcHandle = (GCHandle)new IntPtr(*(long*)handle);
         gcHandle.Target = resolver;
         result = handle;
@@ -752,7 +752,7 @@ internal unsafe partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void FreeResolverHandle(le* handle)
+    internal static void FreeResolverHandle(gcroot<AssemblyResolver>* handle)
     {
         GCHandle gcHandle = (GCHandle)new IntPtr(*(long*)handle);
         gcHandle.Free();
@@ -761,7 +761,7 @@ internal unsafe partial class Module1
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal static le* AllocResolverHandle(le* handle)
+    internal static gcroot<AssemblyResolver>* AllocResolverHandle(gcroot<AssemblyResolver>* handle)
     {
         AssemblyResolver resolver = (AssemblyResolver)null;
         IntPtr addr = (IntPtr)GCHandle.Alloc(resolver);
@@ -770,7 +770,7 @@ internal unsafe partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal static OctopusManaged GetManaged(lf* handle)
+    internal static OctopusManaged GetManaged(gcroot<OctopusManaged>* handle)
     {
         OctopusManaged result;
         GCHandle gcHandle = (GCHandle)new IntPtr(*(long*)handle);
@@ -779,7 +779,7 @@ internal unsafe partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal static OctopusManaged GetManagedConst(lf* handle)
+    internal static OctopusManaged GetManagedConst(gcroot<OctopusManaged>* handle)
     {
         OctopusManaged result;
         GCHandle gcHandle = (GCHandle)new IntPtr(*(long*)handle);
@@ -789,9 +789,9 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static lf* SetManaged(lf* handle, OctopusManaged managed)
+    internal static gcroot<OctopusManaged>* SetManaged(gcroot<OctopusManaged>* handle, OctopusManaged managed)
     {
-        lf* result;
+        gcroot<OctopusManaged>* result;
         GCHandle gcHandle = (GCHandle)new IntPtr(*(long*)handle);
         gcHandle.Target = managed;
         result = handle;
@@ -800,7 +800,7 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static void FreeManagedHandle(lf* handle)
+    internal static void FreeManagedHandle(gcroot<OctopusManaged>* handle)
     {
         GCHandle gcHandle = (GCHandle)new IntPtr(*(long*)handle);
         gcHandle.Free();
@@ -809,7 +809,7 @@ internal unsafe partial class Module1
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal static lf* AllocManagedHandle(lf* handle)
+    internal static gcroot<OctopusManaged>* AllocManagedHandle(gcroot<OctopusManaged>* handle)
     {
         OctopusManaged managed = (OctopusManaged)null;
         IntPtr addr = (IntPtr)GCHandle.Alloc(managed);
@@ -1673,7 +1673,7 @@ internal unsafe partial class Module1
     [SecuritySafeCritical]
     internal static void InitializeDefaultDomainSafe(CrtImplementationDetails.LanguageSupport* support)
     {
-        SetErrorMessage((ado*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetErrorMessage((gcroot<string>*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializeDefaultDomain();
     }
 
@@ -1681,7 +1681,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static void RegisterUnloadHandler(CrtImplementationDetails.LanguageSupport* support)
     {
-        SetErrorMessage((ado*)support, "The C++ module failed to load during registration for the unload events.\n");
+        SetErrorMessage((gcroot<string>*)support, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(new EventHandler(OnDomainUnload));
     }
 
@@ -1749,14 +1749,14 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* support)
     {
-        AllocErrorMessage((ado*)support);
+        AllocErrorMessage((gcroot<string>*)support);
         return support;
     }
 
     [SecurityCritical]
     internal static void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* support)
     {
-        FreeErrorMessage((ado*)support);
+        FreeErrorMessage((gcroot<string>*)support);
     }
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -1768,7 +1768,7 @@ internal unsafe partial class Module1
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetErrorMessage((ado*)support, "The C++ module failed to load.\n");
+            SetErrorMessage((gcroot<string>*)support, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -1786,7 +1786,7 @@ internal unsafe partial class Module1
             {
                 Cleanup(support, exception);
             }
-            ThrowModuleLoadException(GetErrorMessage((ado*)support), exception);
+            ThrowModuleLoadException(GetErrorMessage((gcroot<string>*)support), exception);
         }
         catch
         {
@@ -1794,12 +1794,12 @@ internal unsafe partial class Module1
             {
                 Cleanup(support, null);
             }
-            ThrowModuleLoadException(GetErrorMessage((ado*)support), null);
+            ThrowModuleLoadException(GetErrorMessage((gcroot<string>*)support), null);
         }
     }
 
     [SecuritySafeCritical]
-    internal static string GetErrorMessage(ado* message)
+    internal static string GetErrorMessage(gcroot<string>* message)
     {
         GCHandle gcHandle = (GCHandle)new IntPtr(*(long*)message);
         return (string)gcHandle.Target;
@@ -1807,7 +1807,7 @@ internal unsafe partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static ado* SetErrorMessage(ado* message, string text)
+    internal static gcroot<string>* SetErrorMessage(gcroot<string>* message, string text)
     {
         GCHandle gcHandle = (GCHandle)new IntPtr(*(long*)message);
         gcHandle.Target = text;
@@ -1816,7 +1816,7 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static void FreeErrorMessage(ado* message)
+    internal static void FreeErrorMessage(gcroot<string>* message)
     {
         GCHandle gcHandle = (GCHandle)new IntPtr(*(long*)message);
         gcHandle.Free();
@@ -1825,7 +1825,7 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal static ado* AllocErrorMessage(ado* message)
+    internal static gcroot<string>* AllocErrorMessage(gcroot<string>* message)
     {
         string text = (string)null;
         IntPtr addr = (IntPtr)GCHandle.Alloc(text);

@@ -135,9 +135,9 @@ public unsafe class HelperTests
     [Fact]
     public void GcRootHandlesHoldTheirObjects()
     {
-        le resolverHandle;
-        lf managedHandle;
-        ado messageHandle;
+        gcroot<AssemblyResolver> resolverHandle;
+        gcroot<OctopusManaged> managedHandle;
+        gcroot<string> messageHandle;
         var resolver = new AssemblyResolver();
         var managed = new OctopusManaged();
         Module1.AllocResolverHandle(&resolverHandle);
