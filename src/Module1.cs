@@ -267,19 +267,19 @@ internal unsafe partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool IsLargeMode(std.pa* value)
+    internal static bool IsLargeMode(std._String_val* value)
     {
         return ((ulong*)value)[3] > 15;
     }
 
-    internal static void ConstructStorage(std.pa* value)
+    internal static void ConstructStorage(std._String_val* value)
     {
-        ConstructBxty((std.pa._Bxty*)value);
+        ConstructBxty((std._String_val._Bxty*)value);
         ((ulong*)value)[2] = 0;
         ((ulong*)value)[3] = 0;
     }
 
-    internal static void TidyInit(std.js* text)
+    internal static void TidyInit(std.basic_string* text)
     {
         ((ulong*)text)[2] = 0;
         ((ulong*)text)[3] = 15;
@@ -404,7 +404,7 @@ internal unsafe partial class Module1
         zfree((void**)value);
     }
 
-    internal static void PushToQueue(MaxSDK.px* queue, DelayedMatrix3.DelayedOp* op)
+    internal static void PushToQueue(MaxSDK.Array* queue, DelayedMatrix3.DelayedOp* op)
     {
         ulong* array = (ulong*)queue;
         ulong size = (ulong)sizeof(DelayedMatrix3.DelayedOp);
@@ -424,7 +424,7 @@ internal unsafe partial class Module1
         array[1]++;
     }
 
-    internal static void DestroyQueue(MaxSDK.px* queue)
+    internal static void DestroyQueue(MaxSDK.Array* queue)
     {
         ulong* array = (ulong*)queue;
         if (array[0] != 0)
@@ -446,7 +446,7 @@ internal unsafe partial class Module1
 
     internal static void DestroyDelayedMatrix3(DelayedMatrix3* matrix)
     {
-        DestroyQueue((MaxSDK.px*)&matrix->mQueue);
+        DestroyQueue((MaxSDK.Array*)&matrix->mQueue);
     }
 
     [SecurityCritical]

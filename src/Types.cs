@@ -218,17 +218,17 @@ namespace std
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 32)]
-    internal struct js
+    internal struct basic_string
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 32)]
-    internal struct ow
+    internal struct _Compressed_pair
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 32)]
-    internal struct pa
+    internal struct _String_val
     {
         [StructLayout(LayoutKind.Sequential, Size = 16)]
         internal struct _Bxty
@@ -236,7 +236,7 @@ namespace std
         }
     }
 
-    internal struct pe
+    internal struct allocator
     {
     }
 

@@ -708,7 +708,7 @@ internal unsafe partial class Module1
 
     internal static void QueueDelayedOp(DelayedMatrix3.OpQueue* queue, DelayedMatrix3.DelayedOp* op)
     {
-        PushToQueue((MaxSDK.px*)queue, op);
+        PushToQueue((MaxSDK.Array*)queue, op);
     }
 
     internal static void ReleaseDelayedMatrix3(DelayedMatrix3* matrix)
@@ -718,7 +718,7 @@ internal unsafe partial class Module1
 
     internal static void DestroyOpQueue(DelayedMatrix3.OpQueue* queue)
     {
-        DestroyQueue((MaxSDK.px*)queue);
+        DestroyQueue((MaxSDK.Array*)queue);
     }
 
     internal static void SetDelayedNodeMatrix(DelayedNodeMat* nodeMat, Matrix3* matrix)
@@ -867,39 +867,39 @@ internal unsafe partial class Module1
         DestroyKh((std.kh*)value);
     }
 
-    internal static void DestroyCompressedPair(std.ow* pair)
+    internal static void DestroyCompressedPair(std._Compressed_pair* pair)
     {
-        DestroyStringVal((std.pa*)pair);
+        DestroyStringVal((std._String_val*)pair);
     }
 
-    internal static void DestroyStringVal(std.pa* value)
+    internal static void DestroyStringVal(std._String_val* value)
     {
-        DestroyBxty((std.pa._Bxty*)value);
+        DestroyBxty((std._String_val._Bxty*)value);
     }
 
-    internal static std.pe* GetAllocator(std.js* text)
+    internal static std.allocator* GetAllocator(std.basic_string* text)
     {
-        std.pe* result = GetFirst((std.ow*)text);
+        std.allocator* result = GetFirst((std._Compressed_pair*)text);
         return result;
     }
 
-    internal static std.pe* GetAllocatorConst(std.js* text)
+    internal static std.allocator* GetAllocatorConst(std.basic_string* text)
     {
-        std.pe* result = GetFirstConst((std.ow*)text);
+        std.allocator* result = GetFirstConst((std._Compressed_pair*)text);
         return result;
     }
 
-    internal static void TakeContents(std.js* text, std.js* right)
+    internal static void TakeContents(std.basic_string* text, std.basic_string* right)
     {
         CopyStorageBytes(text, right);
         TidyInit(right);
     }
 
-    internal static void DestroyBxty(std.pa._Bxty* buffer)
+    internal static void DestroyBxty(std._String_val._Bxty* buffer)
     {
     }
 
-    internal static sbyte* GetStringPointer(std.pa* value)
+    internal static sbyte* GetStringPointer(std._String_val* value)
     {
         sbyte* result = (sbyte*)value;
         if (IsLargeMode(value))
@@ -909,9 +909,9 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static std.pe* ConstructAllocator(std.pe* allocator, std.pe* other)
+    internal static std.allocator* ConstructAllocator(std.allocator* allocator, std.allocator* other)
     {
-        std.pe* result = allocator;
+        std.allocator* result = allocator;
         return result;
     }
 
@@ -935,37 +935,37 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static std.pe* GetFirst(std.ow* pair)
+    internal static std.allocator* GetFirst(std._Compressed_pair* pair)
     {
-        std.pe* result = (std.pe*)pair;
+        std.allocator* result = (std.allocator*)pair;
         return result;
     }
 
-    internal static std.pe* GetFirstConst(std.ow* pair)
+    internal static std.allocator* GetFirstConst(std._Compressed_pair* pair)
     {
-        std.pe* result = (std.pe*)pair;
+        std.allocator* result = (std.allocator*)pair;
         return result;
     }
 
-    internal static void SwapProxy(std.js* text, std.js* right)
+    internal static void SwapProxy(std.basic_string* text, std.basic_string* right)
     {
         ContainerSwap((std._Container_base0*)text, (std._Container_base0*)right);
     }
 
-    internal static void CopyStorageBytes(std.js* text, std.js* right)
+    internal static void CopyStorageBytes(std.basic_string* text, std.basic_string* right)
     {
-        byte* destination = (byte*)GetStorage((std.pa*)text);
-        byte* source = (byte*)GetStorageConst((std.pa*)right);
+        byte* destination = (byte*)GetStorage((std._String_val*)text);
+        byte* source = (byte*)GetStorageConst((std._String_val*)right);
         memcpy((void*)destination, (void*)source, 32);
     }
 
-    internal static sbyte* AllocateChars(std.pe* allocator, ulong count)
+    internal static sbyte* AllocateChars(std.allocator* allocator, ulong count)
     {
         sbyte* result = (sbyte*)AllocateNewAligned(CheckedCount(count));
         return result;
     }
 
-    internal static void DeallocateChars(std.pe* allocator, sbyte* ptr, ulong count)
+    internal static void DeallocateChars(std.allocator* allocator, sbyte* ptr, ulong count)
     {
         DeallocateSized((void*)ptr, count);
     }
@@ -975,7 +975,7 @@ internal unsafe partial class Module1
         *left = *right;
     }
 
-    internal static ulong GetMaxSize(std.pe* allocator)
+    internal static ulong GetMaxSize(std.allocator* allocator)
     {
         ulong result = ulong.MaxValue;
         return result;
@@ -995,15 +995,15 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static std.pe* ForwardAllocator(std.pe* arg)
+    internal static std.allocator* ForwardAllocator(std.allocator* arg)
     {
         return arg;
     }
 
-    internal static std.ow* ConstructCompressedPair(std.ow* pair, std._One_then_variadic_args_t tag, std.pe* value)
+    internal static std._Compressed_pair* ConstructCompressedPair(std._Compressed_pair* pair, std._One_then_variadic_args_t tag, std.allocator* value)
     {
         ForwardAllocatorArg(value);
-        ConstructStorage((std.pa*)pair);
+        ConstructStorage((std._String_val*)pair);
         return pair;
     }
 
@@ -1026,12 +1026,12 @@ internal unsafe partial class Module1
         *(long*)@new(8, VoidifyIterator(AddressOf(obj))) = *(long*)ForwardMove(value);
     }
 
-    internal static std.pa* GetStorage(std.pa* value)
+    internal static std._String_val* GetStorage(std._String_val* value)
     {
         return value;
     }
 
-    internal static std.pa* GetStorageConst(std.pa* value)
+    internal static std._String_val* GetStorageConst(std._String_val* value)
     {
         return value;
     }
@@ -1060,7 +1060,7 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static std.pa._Bxty* ConstructBxty(std.pa._Bxty* buffer)
+    internal static std._String_val._Bxty* ConstructBxty(std._String_val._Bxty* buffer)
     {
         *(long*)buffer = 0;
         return buffer;
@@ -1075,7 +1075,7 @@ internal unsafe partial class Module1
     {
     }
 
-    internal static std.pe* ForwardAllocatorArg(std.pe* arg)
+    internal static std.allocator* ForwardAllocatorArg(std.allocator* arg)
     {
         return arg;
     }

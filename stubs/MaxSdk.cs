@@ -202,7 +202,7 @@ namespace MaxSDK
 {
     // The array under DelayedMatrix3.OpQueue: data pointer, count, capacity.
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct px
+    internal struct Array
     {
     }
 

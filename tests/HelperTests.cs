@@ -40,17 +40,17 @@ public unsafe class HelperTests
     [Fact]
     public void StringStorageSmallLargeAndMoved()
     {
-        std.js small, large;
+        std.basic_string small, large;
         Module1.TidyInit(&small);
-        Assert.True(Module1.GetStringPointer((std.pa*)&small) == (sbyte*)&small);
+        Assert.True(Module1.GetStringPointer((std._String_val*)&small) == (sbyte*)&small);
         sbyte* chars = Module1.AllocateChars(null, 32);
         ((ulong*)&large)[0] = (ulong)chars;
         ((ulong*)&large)[2] = 20;
         ((ulong*)&large)[3] = 31;
-        Assert.True(Module1.GetStringPointer((std.pa*)&large) == chars);
+        Assert.True(Module1.GetStringPointer((std._String_val*)&large) == chars);
         Module1.TakeContents(&small, &large);
-        Assert.True(Module1.GetStringPointer((std.pa*)&small) == chars);
-        Assert.True(Module1.GetStringPointer((std.pa*)&large) == (sbyte*)&large);
+        Assert.True(Module1.GetStringPointer((std._String_val*)&small) == chars);
+        Assert.True(Module1.GetStringPointer((std._String_val*)&large) == (sbyte*)&large);
         Assert.Equal(new ulong[] { 0, 15 }, new[] { ((ulong*)&large)[2], ((ulong*)&large)[3] });
         Module1.DeallocateChars(null, chars, 32);
         sbyte* big = Module1.AllocateChars(null, 5000);
