@@ -402,12 +402,12 @@ internal unsafe partial class Module1
 
     internal static void DestroyExceptionPtr(std.exception_ptr* exceptionPtr)
     {
-        __ExceptionPtrDestroy((void*)exceptionPtr);
+        __ExceptionPtrDestroy(exceptionPtr);
     }
 
     internal static std.exception_ptr* AssignExceptionPtr(std.exception_ptr* exceptionPtr, std.exception_ptr* right)
     {
-        __ExceptionPtrCopy((void*)exceptionPtr, (void*)right);
+        __ExceptionPtrCopy(exceptionPtr, right);
         return exceptionPtr;
     }
 
@@ -459,15 +459,13 @@ internal unsafe partial class Module1
 
     internal static BaseInterface.LifetimeType GetInterfaceLifetime(BaseInterface* baseInterface)
     {
-        BaseInterface.LifetimeType result = (BaseInterface.LifetimeType)0;
-        return result;
+        return BaseInterface.LifetimeType.noRelease;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool RegisterNotifyCallback(BaseInterface* baseInterface, InterfaceNotifyCallback* callback)
     {
-        bool result = false;
-        return result;
+        return false;
     }
 
     internal static void UnRegisterNotifyCallback(BaseInterface* baseInterface, InterfaceNotifyCallback* callback)
@@ -490,14 +488,12 @@ internal unsafe partial class Module1
 
     internal static BaseInterface* CloneInterface(BaseInterface* baseInterface, void* remapDir)
     {
-        BaseInterface* result = (BaseInterface*)0;
-        return result;
+        return null;
     }
 
     internal static long GetForever()
     {
-        long result = long.MaxValue;
-        return result;
+        return long.MaxValue;
     }
 
     internal static void* AllocateDefault(ulong bytes)
@@ -576,14 +572,12 @@ internal unsafe partial class Module1
 
     internal static int InvokeFunction(FPInterface* fpInterface, short fid, int time, FPValue* result, FPParams* parameters)
     {
-        int status = -1;
-        return status;
+        return -1;
     }
 
     internal static ActionTable* GetInterfaceActionTable(FPInterface* fpInterface)
     {
-        ActionTable* result = (ActionTable*)0;
-        return result;
+        return null;
     }
 
     internal static void EnableActions(FPInterface* fpInterface, int onOff)
@@ -596,8 +590,7 @@ internal unsafe partial class Module1
 
     internal static BaseInterface.LifetimeType GetInterfaceDescLifetime(FPInterfaceDesc* interfaceDesc)
     {
-        BaseInterface.LifetimeType result = (BaseInterface.LifetimeType)0;
-        return result;
+        return BaseInterface.LifetimeType.noRelease;
     }
 
     internal static FPInterfaceDesc* AcquireInterfaceDesc(FPInterfaceDesc* interfaceDesc)
@@ -608,8 +601,7 @@ internal unsafe partial class Module1
 
     internal static BaseInterface.LifetimeType GetMixinLifetime(FPMixinInterface* mixinInterface)
     {
-        BaseInterface.LifetimeType result = (BaseInterface.LifetimeType)3;
-        return result;
+        return BaseInterface.LifetimeType.serverControlled;
     }
 
     internal static void DestroyFPInterface(FPInterface* fpInterface)
@@ -670,7 +662,7 @@ internal unsafe partial class Module1
 
     internal static MaxSDK.Graphics.Matrix44* AssignMatrix44(MaxSDK.Graphics.Matrix44* matrix, MaxSDK.Graphics.Matrix44* from)
     {
-        SecureCopy((void*)matrix, 64, (void*)from, 64);
+        SecureCopy(matrix, 64, from, 64);
         return matrix;
     }
 
@@ -763,7 +755,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static gcroot<AssemblyResolver>* AllocResolverHandle(gcroot<AssemblyResolver>* handle)
     {
-        AssemblyResolver resolver = (AssemblyResolver)null;
+        AssemblyResolver resolver = null;
         IntPtr addr = (IntPtr)GCHandle.Alloc(resolver);
         *(long*)handle = (long)addr.ToPointer();
         return handle;
@@ -811,7 +803,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static gcroot<OctopusManaged>* AllocManagedHandle(gcroot<OctopusManaged>* handle)
     {
-        OctopusManaged managed = (OctopusManaged)null;
+        OctopusManaged managed = null;
         IntPtr addr = (IntPtr)GCHandle.Alloc(managed);
         *(long*)handle = (long)addr.ToPointer();
         return handle;
@@ -917,7 +909,7 @@ internal unsafe partial class Module1
 
     internal static sbyte* CopyChars(sbyte* first1, sbyte* first2, ulong count)
     {
-        memcpy((void*)first1, (void*)first2, count);
+        memcpy(first1, first2, count);
         return first1;
     }
 
@@ -956,7 +948,7 @@ internal unsafe partial class Module1
     {
         byte* destination = (byte*)GetStorage((std._String_val*)text);
         byte* source = (byte*)GetStorageConst((std._String_val*)right);
-        memcpy((void*)destination, (void*)source, 32);
+        memcpy(destination, source, 32);
     }
 
     internal static sbyte* AllocateChars(std.allocator* allocator, ulong count)
@@ -967,7 +959,7 @@ internal unsafe partial class Module1
 
     internal static void DeallocateChars(std.allocator* allocator, sbyte* ptr, ulong count)
     {
-        DeallocateSized((void*)ptr, count);
+        DeallocateSized(ptr, count);
     }
 
     internal static void AssignChar(sbyte* left, sbyte* right)
@@ -977,8 +969,7 @@ internal unsafe partial class Module1
 
     internal static ulong GetMaxSize(std.allocator* allocator)
     {
-        ulong result = ulong.MaxValue;
-        return result;
+        return ulong.MaxValue;
     }
 
     internal static ulong* MinOf(ulong* left, ulong* right)
@@ -1068,7 +1059,7 @@ internal unsafe partial class Module1
 
     internal static void DeleteOpArray(DelayedMatrix3.DelayedOp* arrayBegin)
     {
-        UtilDeallocateMemory((void*)arrayBegin);
+        UtilDeallocateMemory(arrayBegin);
     }
 
     internal static void DestructOpArray(DelayedMatrix3.DelayedOp* arrayBegin, ulong length)
@@ -1087,7 +1078,7 @@ internal unsafe partial class Module1
 
     internal static void* VoidifyIterator(sbyte** iterator)
     {
-        return (void*)iterator;
+        return iterator;
     }
 
     internal static sbyte** ForwardCopy(sbyte** arg)
@@ -1153,26 +1144,22 @@ internal unsafe partial class Module1
 
     internal static int BeginCreate(ClassDesc* classDesc, Interface* ip)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal static int EndCreate(ClassDesc* classDesc, Interface* ip)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal static int OkToCreate(ClassDesc* classDesc, Interface* ip)
     {
-        int result = 1;
-        return result;
+        return 1;
     }
 
     internal static int NumParamBlockDescs(ClassDesc* classDesc)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal static void EditClassParams(ClassDesc* classDesc, HWND__* hParent)
@@ -1181,119 +1168,101 @@ internal unsafe partial class Module1
 
     internal static int NumActionTables(ClassDesc* classDesc)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal static ActionTable* GetActionTable(ClassDesc* classDesc, int index)
     {
-        ActionTable* result = (ActionTable*)0;
-        return result;
+        return null;
     }
 
     internal static int IsManipulator(ClassDesc* classDesc)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal static int CanManipulate(ClassDesc* classDesc, ReferenceTarget* target)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal static int CanManipulateNode(ClassDesc* classDesc, INode* node)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal static Manipulator* CreateManipulator(ClassDesc* classDesc, ReferenceTarget* target, INode* node)
     {
-        Manipulator* result = (Manipulator*)0;
-        return result;
+        return null;
     }
 
     internal static Manipulator* CreateManipulator(ClassDesc* classDesc, INode* node)
     {
-        Manipulator* result = (Manipulator*)0;
-        return result;
+        return null;
     }
 
     internal static int NeedsToSave(ClassDesc* classDesc)
     {
-        int result = 0;
-        return result;
+        return 0;
     }
 
     internal static IOResult SaveClassDesc(ClassDesc* classDesc, ISave* isave)
     {
-        IOResult result = (IOResult)0;
-        return result;
+        return IOResult.IO_OK;
     }
 
     internal static IOResult LoadClassDesc(ClassDesc* classDesc, ILoad* iload)
     {
-        IOResult result = (IOResult)0;
-        return result;
+        return IOResult.IO_OK;
     }
 
     internal static uint InitialRollupPageState(ClassDesc* classDesc)
     {
-        uint result = 0x7fffffff;
-        return result;
+        return 0x7fffffff;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool UseOnlyInternalNameForScripting(ClassDesc* classDesc)
     {
-        bool result = false;
-        return result;
+        return false;
     }
 
     internal static IParamMap2* GetParamMap(ClassDesc* classDesc, ParamBlockDesc2* paramBlockDesc)
     {
-        IParamMap2* result = (IParamMap2*)0;
-        return result;
+        return null;
     }
 
     internal static ParamMap2UserDlgProc* GetUserDlgProc(ClassDesc* classDesc, ParamBlockDesc2* paramBlockDesc)
     {
-        ParamMap2UserDlgProc* result = (ParamMap2UserDlgProc*)0;
-        return result;
+        return null;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool DrawRepresentation(ClassDesc* classDesc, uint bkColor, HDC__* hDC, Box2* rect)
     {
-        bool result = false;
-        return result;
+        return false;
     }
 
     internal static long Execute(ClassDesc* classDesc, int cmd, ulong arg1, ulong arg2, ulong arg3)
     {
-        long result = 0;
-        return result;
+        return 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool SetUserDlgProc(ClassDesc2* classDesc, ParamBlockDesc2* paramBlockDesc, ParamMap2UserDlgProc* proc)
     {
-        bool result = SetUserDlgProc(classDesc, paramBlockDesc, (short)0, proc);
+        bool result = SetUserDlgProc(classDesc, paramBlockDesc, 0, proc);
         return result;
     }
 
     internal static MaxSDK.QMaxParamBlockWidget* CreateQtWidget(ClassDesc2* classDesc, ReferenceMaker* owner, IParamBlock2* paramBlock, short paramMapID, WStr* rollupTitle, int* rollupFlags, int* rollupCategory)
     {
-        MaxSDK.QMaxParamBlockWidget* result = (MaxSDK.QMaxParamBlockWidget*)0;
-        return result;
+        return null;
     }
 
     internal static int IsPublic(OctopusCLIClassDesc* classDesc)
     {
-        int result = 1;
-        return result;
+        return 1;
     }
 
     internal static char* GetClassName(OctopusCLIClassDesc* classDesc)
@@ -1304,8 +1273,7 @@ internal unsafe partial class Module1
 
     internal static uint GetSuperClassId(OctopusCLIClassDesc* classDesc)
     {
-        uint result = 0x10e0;
-        return result;
+        return 0x10e0;
     }
 
     internal static Class_ID* GetClassId(OctopusCLIClassDesc* classDesc, Class_ID* classId)
@@ -1340,8 +1308,7 @@ internal unsafe partial class Module1
 
     internal static uint StartPlugin(OctopusCLI* plugin)
     {
-        uint result = 0;
-        return result;
+        return 0;
     }
 
     internal static void StopPlugin(OctopusCLI* plugin)
@@ -1350,20 +1317,17 @@ internal unsafe partial class Module1
 
     internal static ulong ControlPlugin(OctopusCLI* plugin, uint parameter)
     {
-        ulong result = 0;
-        return result;
+        return 0;
     }
 
     internal static IOResult SavePlugin(OctopusCLI* plugin, ISave* isave)
     {
-        IOResult result = (IOResult)0;
-        return result;
+        return IOResult.IO_OK;
     }
 
     internal static IOResult LoadPlugin(OctopusCLI* plugin, ILoad* iload)
     {
-        IOResult result = (IOResult)0;
-        return result;
+        return IOResult.IO_OK;
     }
 
     internal static void* @new(ulong size, void* where, o.__clr_placement_new_t placement)
@@ -1430,7 +1394,7 @@ internal unsafe partial class Module1
         if (lockHandle != null)
         {
             IntPtr intPtr = new IntPtr(lockHandle);
-            return (ValueType)GCHandle.FromIntPtr(intPtr);
+            return GCHandle.FromIntPtr(intPtr);
         }
         return null;
     }
@@ -1448,16 +1412,7 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockInitialized()
     {
-        int result;
-        if (GetLockObject() == null)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-        return (byte)result != 0;
+        return GetLockObject() != null;
     }
 
     [SecurityCritical]
@@ -1545,9 +1500,8 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static int _initatexit_m()
     {
-        bool expected = true;
         int result = 0;
-        if (AcquireLockReference() == expected)
+        if (AcquireLockReference())
         {
             IntPtr addr = Marshal.AllocHGlobal(256);
             onExitBeginModule = (delegate*<void>*)EncodePointer(addr.ToPointer());
@@ -1562,8 +1516,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static int _initatexit_app_domain()
     {
-        bool expected = true;
-        if (AcquireLockReference() == expected)
+        if (AcquireLockReference())
         {
             IntPtr addr = Marshal.AllocHGlobal(256);
             __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(addr.ToPointer());
@@ -1617,16 +1570,7 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool ShouldInitialize()
     {
-        int result;
-        if ((IsManagedInitNeeded() && !appDomainInitialized) || IsNativeInitNeeded() && !processInitialized && (int)__scrt_current_native_startup_state == 0)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-        return (byte)result != 0;
+        return (IsManagedInitNeeded() && !appDomainInitialized) || IsNativeInitNeeded() && !processInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1652,22 +1596,22 @@ internal unsafe partial class Module1
 
     internal static void ResetNativeProgress()
     {
-        nativeProgress = (CrtImplementationDetails.Progress)0;
+        nativeProgress = CrtImplementationDetails.Progress.NotStarted;
     }
 
     internal static void ResetVtablesProgress()
     {
-        vtablesProgress = (CrtImplementationDetails.Progress)0;
+        vtablesProgress = CrtImplementationDetails.Progress.NotStarted;
     }
 
     internal static void ResetPerProcessProgress()
     {
-        perProcessProgress = (CrtImplementationDetails.Progress)0;
+        perProcessProgress = CrtImplementationDetails.Progress.NotStarted;
     }
 
     internal static void ResetPerAppDomainProgress()
     {
-        perAppDomainProgress = (CrtImplementationDetails.Progress)0;
+        perAppDomainProgress = CrtImplementationDetails.Progress.NotStarted;
     }
 
     [SecuritySafeCritical]
@@ -1699,7 +1643,7 @@ internal unsafe partial class Module1
         if (crtStarted)
         {
             _cexit();
-            __scrt_current_native_startup_state = (__scrt_native_startup_state)0;
+            __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
             crtStarted = false;
         }
         processInitialized = false;
@@ -1827,7 +1771,7 @@ internal unsafe partial class Module1
     [SecuritySafeCritical]
     internal static gcroot<string>* AllocErrorMessage(gcroot<string>* message)
     {
-        string text = (string)null;
+        string text = null;
         IntPtr addr = (IntPtr)GCHandle.Alloc(text);
         *(long*)message = (long)addr.ToPointer();
         return message;
